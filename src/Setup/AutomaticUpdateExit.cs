@@ -27,4 +27,12 @@ internal static class AutomaticUpdateExit
     /// </summary>
     internal const int RelayFailed = 21;     // the process started with captured output but its handles
                                              // broke before the final outcome
+
+    // The exit code of a run that sent FAIL with this code before the window showed.
+    internal static int ForRefusal(string code) => code switch
+    {
+        "SETUP-UPDATE-ARGS" => InvalidArguments,
+        "SETUP-UPDATE-PAYLOAD" or "SETUP-UPDATE-PREPARE" => Failed,
+        _ => Refused,
+    };
 }

@@ -53,6 +53,40 @@ internal partial class MainWindow : Window
         if (automatic is null) Loaded += async (_, _) => await RefreshAsync();
     }
 
+    internal async void RunAutomaticAsync(string? refusal)
+    {
+        var request = automatic!;
+        Closed += OnAutomaticClosed;
+        using var handoff = await UpdateHandoff.ConnectAsync(request.PipeName);
+        // HELLO names this process, which after a relaunch is not the one Clevi started.
+        if (handoff is null || !await handoff.SendAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoff.Hello(Environment.ProcessId)))
+        {
+            log.Info("자동 업데이트: Clevi와 연결하지 못함");
+            await FinishAutomaticAsync(AutomaticUpdateExit.AppLost);
+            return;
+        }
+        var code = refusal ?? await PrepareAutomaticAsync(request);
+        if (code is not null)
+        {
+            log.Info("자동 업데이트 거절: " + code);
+            await handoff.SendAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoff.Fail(code));
+            await FinishAutomaticAsync(AutomaticUpdateExit.ForRefusal(code));
+            return;
+        }
+        var decision = await handoff.ReadyAsync();
+        log.Info("자동 업데이트 응답: " + decision);
+        if (decision != HandoffDecision.Go)
+        {
+            await FinishAutomaticAsync(decision == HandoffDecision.Cancel ? AutomaticUpdateExit.Cancelled : AutomaticUpdateExit.AppLost);
+            return;
+        }
+        Show();
+        await RunAutomaticInstallAsync();
+    }
+
+    private Task DeployAutomaticAsync(CancellationToken token) =>
+        deployment.AddAsync(automaticPackage!.Path, automaticDependencies, new Progress<double>(view.SetProgress), log, token);
+
     private async Task<string?> PrepareAutomaticAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoffArguments request)
     {
         // The lock is taken before anything else and kept for the whole automatic run; only
@@ -368,7 +402,7 @@ internal partial class MainWindow : Window
         // Handlers are reconciled only when the plan opens the installed package and has no
         // conflicts. Access and IO errors are logged, not thrown.
         if (current.Conflicts.Count > 0 || !current.OpensInstalled) return;
-        try { Dramerel.App.Ivy.WinUI.WindowsProtocolRegistration.Reconcile(); }
+        try { Dramerel.App.Ivy.WinUI.WindowsProtocolRegistration.Reconcile(null); }
         catch (Exception error) when (error is UnauthorizedAccessException or System.Security.SecurityException or IOException) { log.Error("이전 로그인 링크 연결 정리 실패", error); }
     }
 

@@ -228,3 +228,11 @@ internal static partial class IvyUpdateHandoff
 internal sealed record IvyUpdateHandoffArguments(string PipeName,
 	int ParentProcessId, long ParentStartTime, string PackageVersion,
 	bool Restart, bool Relayed = false);
+
+/// <summary>
+/// ProcessId defaults to 0 and Code to null, so a message may carry neither.
+/// </summary>
+internal readonly record struct IvyUpdateHandoffMessage(
+	IvyUpdateHandoffKind Kind,
+	int ProcessId = 0,
+	string? Code = null);

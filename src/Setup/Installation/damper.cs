@@ -20,8 +20,8 @@ namespace Dramerel.App.Ivy.Setup.Installation {
         /// <summary>
         /// Mutates and OpensInstalled never both hold; Blocked sets neither.
         /// </summary>
-        internal bool Mutates => State is InstallState.Fresh or InstallState.Upgrade;
-        internal bool OpensInstalled => State is InstallState.Reinstall or InstallState.Downgrade;
+        internal bool Mutates => State is InstallState.NotInstalled or InstallState.UpdateAvailable;
+        internal bool OpensInstalled => State is InstallState.Current or InstallState.NewerInstalled;
     }
 
     internal static class InstallPlanner {
@@ -45,7 +45,7 @@ namespace Dramerel.App.Ivy.Setup.Installation {
 
             if (owned is null) {
                 return new InstallPlan(
-                    foreign.Count > 0 ? InstallState.Blocked : InstallState.Fresh,
+                    foreign.Count > 0 ? InstallState.PublisherConflict : InstallState.NotInstalled,
                     null,
                     foreign);
             }
@@ -54,7 +54,7 @@ namespace Dramerel.App.Ivy.Setup.Installation {
             // downgrade are returned even when conflicts exist.
             if (owned.Version < payload.Version) {
                 return new InstallPlan(
-                    foreign.Count > 0 ? InstallState.Blocked : InstallState.Upgrade,
+                    foreign.Count > 0 ? InstallState.PublisherConflict : InstallState.UpdateAvailable,
                     owned,
                     foreign);
             }
@@ -62,7 +62,7 @@ namespace Dramerel.App.Ivy.Setup.Installation {
             // Equal versions give Reinstall, e.g. installed 1.2.0 against payload 1.2.0; an
             // installed 1.3.0 against 1.2.0 gives Downgrade.
             return new InstallPlan(
-                owned.Version == payload.Version ? InstallState.Reinstall : InstallState.Downgrade,
+                owned.Version == payload.Version ? InstallState.Current : InstallState.NewerInstalled,
                 owned,
                 foreign);
         }
