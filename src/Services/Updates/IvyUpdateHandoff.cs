@@ -147,7 +147,7 @@ internal static partial class IvyUpdateHandoff
 				break;
 			// A line over MaxLineBytes bytes, counting the newline, throws instead of truncating,
 			// so a peer cannot split one message into two.
-			if (length == buffer.Length)
+			if (length == buffer.Length - 1)
 				throw new InvalidDataException("The handoff line is too long.");
 			buffer[length++] = one[0];
 		}
