@@ -178,7 +178,10 @@ internal partial class MainWindow : Window
             if (automatic!.Restart)
             {
                 view.ShowWorking("Clevi를 여는 중", "업데이트를 마쳤습니다. Clevi를 다시 엽니다.", "여는 중", true);
-                if (!await deployment.LaunchAsync(identity)) { log.Info("자동 업데이트 뒤 Dramerel 실행 실패"); view.ShowFinished(true, latest.Installed.Version); FocusPrimary(); return; }
+                var launched = false;
+                try { launched = await deployment.LaunchAsync(identity); }
+                catch (Exception error) when (error is System.Runtime.InteropServices.COMException or UnauthorizedAccessException) { log.Error("자동 업데이트 뒤 Dramerel 실행 실패", error); }
+                if (!launched) { log.Info("자동 업데이트 뒤 Dramerel 실행 실패"); view.ShowFinished(true, latest.Installed.Version); FocusPrimary(); return; }
             }
             closeWhenIdle = true;
         }

@@ -56,6 +56,7 @@ internal static class WindowsProtocolRegistration
                 {
                     continue;
                 }
+                // "Capabilties" is the key name the app runtime itself writes, misspelling included.
                 var capability = RuntimeApplications + registration + @"\Capabilties";
                 // The registration must point at the runtime capability path built from its own
                 // name; anything else is not a development copy.
