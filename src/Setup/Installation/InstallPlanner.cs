@@ -18,7 +18,7 @@ namespace Dramerel.App.Ivy.Setup.Installation {
         InstalledPackage? Installed,
         IReadOnlyList<InstalledPackage> Conflicts) {
         /// <summary>
-        /// Mutates and OpensInstalled never both hold; Blocked sets neither.
+        /// Mutates and OpensInstalled never both hold; PublisherConflict sets neither.
         /// </summary>
         internal bool Mutates => State is InstallState.NotInstalled or InstallState.UpdateAvailable;
         internal bool OpensInstalled => State is InstallState.Current or InstallState.NewerInstalled;
@@ -50,8 +50,8 @@ namespace Dramerel.App.Ivy.Setup.Installation {
                     foreign);
             }
 
-            // A blocking foreign publisher only stops fresh installs and upgrades; reinstall and
-            // downgrade are returned even when conflicts exist.
+            // A blocking foreign publisher only stops fresh installs and upgrades; Current and
+            // NewerInstalled are returned even when conflicts exist.
             if (owned.Version < payload.Version) {
                 return new InstallPlan(
                     foreign.Count > 0 ? InstallState.PublisherConflict : InstallState.UpdateAvailable,
@@ -59,8 +59,8 @@ namespace Dramerel.App.Ivy.Setup.Installation {
                     foreign);
             }
 
-            // Equal versions give Reinstall, e.g. installed 1.2.0 against payload 1.2.0; an
-            // installed 1.3.0 against 1.2.0 gives Downgrade.
+            // Equal versions give Current, e.g. installed 1.2.0 against payload 1.2.0; an
+            // installed 1.3.0 against 1.2.0 gives NewerInstalled.
             return new InstallPlan(
                 owned.Version == payload.Version ? InstallState.Current : InstallState.NewerInstalled,
                 owned,
