@@ -56,7 +56,7 @@ public partial class App : Application
                 "Dramerel 설치",
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
-            Shutdown(4);
+            Shutdown(AutomaticUpdateExit.InvalidArguments);
             return;
         }
 
@@ -69,7 +69,7 @@ public partial class App : Application
                 IvyUpdateHandoff.BuildArguments(request with { Relayed = true }));
             log.Info("패키지 실행 환경 밖으로 다시 실행: " + (relayed ? "시작" : "실패"));
             // Distinct exit codes tell a started relaunch from a failed one.
-            Shutdown(relayed ? 20 : 21);
+            Shutdown(relayed ? IvyUpdateHandoff.RelayedExitCode : AutomaticUpdateExit.RelayFailed);
             return;
         }
 

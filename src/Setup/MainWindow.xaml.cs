@@ -21,9 +21,9 @@ internal partial class MainWindow : Window
     private IReadOnlyList<string> automaticDependencies = Array.Empty<string>();
     /// <summary>
     /// This is the exit code reported if the window closes before an automatic run sets another.
-    /// The catch blocks also use 8 for failure, 6 for cancellation and 0 for success.
+    /// The catch blocks also use Failed for failure, Cancelled for cancellation and Updated for success.
     /// </summary>
-    private int automaticExitCode = 8;
+    private int automaticExitCode = AutomaticUpdateExit.Failed;
     private InstallPlan? plan;
     private SetupAction lastOperation;
     private CancellationTokenSource? operation;
@@ -174,7 +174,7 @@ internal partial class MainWindow : Window
             log.Info($"자동 업데이트 완료: {latest.Installed!.Version}");
             // Success is recorded before the relaunch, so a failed launch still exits with 0 and
             // only shows the finished screen.
-            automaticExitCode = 0;
+            automaticExitCode = AutomaticUpdateExit.Updated;
             if (automatic!.Restart)
             {
                 view.ShowWorking("Clevi를 여는 중", "업데이트를 마쳤습니다. Clevi를 다시 엽니다.", "여는 중", true);
@@ -185,9 +185,9 @@ internal partial class MainWindow : Window
             }
             closeWhenIdle = true;
         }
-        catch (OperationCanceledException) { log.Info("사용자가 자동 업데이트를 취소함"); automaticExitCode = 6; if (!closeWhenIdle) { view.ShowAutomaticCancelled(); FocusPrimary(); } }
-        catch (SetupFailure failure) { log.Error("자동 업데이트 실패", failure); automaticExitCode = 8; view.ShowAutomaticFailure(failure); FocusPrimary(); }
-        catch (Exception error) { log.Error("자동 업데이트 중 예기치 못한 오류", error); automaticExitCode = 8; view.ShowAutomaticFailure(new SetupFailure(SetupFailure.FormatHResult(error.HResult), "예기치 못한 문제로 업데이트를 멈췄습니다. 다시 시도해도 같다면 오류 코드와 로그 폴더를 지원팀에 알려 주세요.", null)); FocusPrimary(); }
+        catch (OperationCanceledException) { log.Info("사용자가 자동 업데이트를 취소함"); automaticExitCode = AutomaticUpdateExit.Cancelled; if (!closeWhenIdle) { view.ShowAutomaticCancelled(); FocusPrimary(); } }
+        catch (SetupFailure failure) { log.Error("자동 업데이트 실패", failure); automaticExitCode = AutomaticUpdateExit.Failed; view.ShowAutomaticFailure(failure); FocusPrimary(); }
+        catch (Exception error) { log.Error("자동 업데이트 중 예기치 못한 오류", error); automaticExitCode = AutomaticUpdateExit.Failed; view.ShowAutomaticFailure(new SetupFailure(SetupFailure.FormatHResult(error.HResult), "예기치 못한 문제로 업데이트를 멈췄습니다. 다시 시도해도 같다면 오류 코드와 로그 폴더를 지원팀에 알려 주세요.", null)); FocusPrimary(); }
         }
         finally
         {
