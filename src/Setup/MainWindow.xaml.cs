@@ -3,6 +3,9 @@ using Dramerel.App.Ivy.Setup.Installation;
 using Dramerel.App.Ivy.Setup.Payload;
 using Dramerel.App.Ivy.Setup.Update;
 using Dramerel.App.Ivy.Setup.Prerequisites;
+using Dramerel.App.Ivy.Setup.Theme;
+using Dramerel.App.Ivy.Services.Updates;
+using Dramerel.App.Ivy.WinUI;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.ComponentModel;
@@ -17,7 +20,7 @@ internal partial class MainWindow : Window
     private readonly PayloadManifest? manifest;
     private readonly PackageDeployment deployment = new();
     private readonly SetupFailure? loadFailure;
-    private readonly Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoffArguments? automatic;
+    private readonly IvyUpdateHandoffArguments? automatic;
     private IReadOnlyList<string> automaticDependencies = Array.Empty<string>();
     /// <summary>
     /// This is the exit code reported if the window closes before an automatic run sets another.
@@ -35,7 +38,7 @@ internal partial class MainWindow : Window
     private ExtractedFile? automaticPackage;
     private PackageVersion? automaticTarget;
     internal MainWindow(SetupLog log, IPayloadSource source, PayloadManifest? manifest,
-        SetupFailure? loadFailure, Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoffArguments? automatic = null)
+        SetupFailure? loadFailure, IvyUpdateHandoffArguments? automatic = null)
     {
         this.log = log; this.source = source; this.manifest = manifest; this.loadFailure = loadFailure; this.automatic = automatic;
         InitializeComponent();
@@ -47,7 +50,7 @@ internal partial class MainWindow : Window
             // screen readers read the new headline, not the old one.
             if (args.PropertyName == nameof(SetupViewModel.Headline)) _ = Dispatcher.InvokeAsync(AnnounceHeadline);
         };
-        SourceInitialized += (_, _) => Dramerel.App.Ivy.Setup.Theme.SetupPalette.ApplyTitleBar(this);
+        SourceInitialized += (_, _) => SetupPalette.ApplyTitleBar(this);
         // In automatic mode nothing is checked on load, because the run is driven through the
         // prepare and install methods.
         if (automatic is null) Loaded += async (_, _) => await RefreshAsync();
@@ -59,7 +62,7 @@ internal partial class MainWindow : Window
         Closed += OnAutomaticClosed;
         using var handoff = await UpdateHandoff.ConnectAsync(request.PipeName);
         // HELLO names this process, which after a relaunch is not the one Clevi started.
-        if (handoff is null || !await handoff.SendAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoff.Hello(Environment.ProcessId)))
+        if (handoff is null || !await handoff.SendAsync(IvyUpdateHandoff.Hello(Environment.ProcessId)))
         {
             log.Info("자동 업데이트: Clevi와 연결하지 못함");
             await FinishAutomaticAsync(AutomaticUpdateExit.AppLost);
@@ -69,7 +72,7 @@ internal partial class MainWindow : Window
         if (code is not null)
         {
             log.Info("자동 업데이트 거절: " + code);
-            await handoff.SendAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoff.Fail(code));
+            await handoff.SendAsync(IvyUpdateHandoff.Fail(code));
             await FinishAutomaticAsync(AutomaticUpdateExit.ForRefusal(code));
             return;
         }
@@ -87,7 +90,7 @@ internal partial class MainWindow : Window
     private Task DeployAutomaticAsync(CancellationToken token) =>
         deployment.AddAsync(automaticPackage!.Path, automaticDependencies, new Progress<double>(view.SetProgress), log, token);
 
-    private async Task<string?> PrepareAutomaticAsync(Dramerel.App.Ivy.Services.Updates.IvyUpdateHandoffArguments request)
+    private async Task<string?> PrepareAutomaticAsync(IvyUpdateHandoffArguments request)
     {
         // The lock is taken before anything else and kept for the whole automatic run; only
         // FinishAutomaticAsync releases it. If another setup holds it, the run stops with
@@ -341,7 +344,7 @@ internal partial class MainWindow : Window
         }
     }
 
-    private async Task InstallAsync(SetupWorkspace workspace, Dramerel.App.Ivy.Setup.Installation.PackageIdentity identity, CancellationToken token)
+    private async Task InstallAsync(SetupWorkspace workspace, PackageIdentity identity, CancellationToken token)
     {
         view.ShowWorking("설치 파일을 확인하는 중", "설치 파일이 온전한지 확인하고 있습니다.", "확인 중", true);
         var payload = manifest!;
@@ -405,7 +408,7 @@ internal partial class MainWindow : Window
         // Handlers are reconciled only when the plan opens the installed package and has no
         // conflicts. Access and IO errors are logged, not thrown.
         if (current.Conflicts.Count > 0 || !current.OpensInstalled) return;
-        try { Dramerel.App.Ivy.WinUI.WindowsProtocolRegistration.Reconcile(null); }
+        try { WindowsProtocolRegistration.Reconcile(null); }
         catch (Exception error) when (error is UnauthorizedAccessException or System.Security.SecurityException or IOException) { log.Error("이전 로그인 링크 연결 정리 실패", error); }
     }
 

@@ -46,13 +46,13 @@ internal static partial class IvyUpdateHandoff
 		{
 			UpdateSwitch,
 			ProtocolOption,
-			ProtocolVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
+			ProtocolVersion.ToString(CultureInfo.InvariantCulture),
 			PipeOption,
 			arguments.PipeName,
 			ParentProcessOption,
-			arguments.ParentProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture),
+			arguments.ParentProcessId.ToString(CultureInfo.InvariantCulture),
 			ParentStartOption,
-			arguments.ParentStartTime.ToString(System.Globalization.CultureInfo.InvariantCulture),
+			arguments.ParentStartTime.ToString(CultureInfo.InvariantCulture),
 			PackageVersionOption,
 			arguments.PackageVersion
 		};
@@ -187,9 +187,9 @@ internal static partial class IvyUpdateHandoff
 			// HELLO is accepted only with the current protocol version and a positive process id.
 			case ["HELLO", var version, var pid]
 				when version == ProtocolVersion.ToString(
-					System.Globalization.CultureInfo.InvariantCulture) &&
-					int.TryParse(pid, System.Globalization.NumberStyles.None,
-						System.Globalization.CultureInfo.InvariantCulture, out var parsedPid) &&
+					CultureInfo.InvariantCulture) &&
+					int.TryParse(pid, NumberStyles.None,
+						CultureInfo.InvariantCulture, out var parsedPid) &&
 					parsedPid > 0:
 				return new IvyUpdateHandoffMessage(IvyUpdateHandoffKind.Hello, parsedPid);
 			case [Ready]:
