@@ -41,8 +41,8 @@ internal static partial class IvyUpdateHandoff
 	internal static IReadOnlyList<string> BuildArguments(
 		IvyUpdateHandoffArguments arguments)
 	{
-		// Sized for the ten fixed values plus both optional switches.
-		var values = new List<string>(11)
+		// Sized for the eleven fixed values plus both optional switches.
+		var values = new List<string>(13)
 		{
 			UpdateSwitch,
 			ProtocolOption,
