@@ -117,7 +117,7 @@ internal partial class MainWindow : Window
                 // while the app is still open.
                 var package = workspace.Hold(PayloadExtractor.Extract(source, manifest.Package, workspace.DirectoryPath));
                 var dependencies = manifest.Dependencies.Select(dependency => workspace.Hold(PayloadExtractor.Extract(source, dependency, workspace.DirectoryPath)).Path).ToList();
-                return (package, (IReadOnlyList<string>)dependencies);
+                return (package, dependencies);
             });
             // plan and automaticTarget are set only after every extraction has succeeded, so a
             // failed prepare leaves them unset.
@@ -148,8 +148,7 @@ internal partial class MainWindow : Window
             {
                 view.ShowWorking("필요한 구성 요소를 설치하는 중", "Microsoft Edge WebView2 런타임을 Microsoft에서 받아 설치합니다.", "WebView2 런타임 설치 중", true);
                 var workspace = automaticWorkspace!;
-                var payload = manifest!;
-                var bootstrap = await Task.Run(() => workspace.Hold(PayloadExtractor.Extract(source, payload.WebView2Bootstrapper, workspace.DirectoryPath, token)), token);
+                var bootstrap = await Task.Run(() => workspace.Hold(PayloadExtractor.Extract(source, manifest.WebView2Bootstrapper, workspace.DirectoryPath, token)), token);
                 await WebView2Runtime.InstallAsync(bootstrap.Path, log, token);
             }
             var fresh = await Task.Run(() => deployment.FindByName(identity.Name, log), token);
@@ -159,7 +158,7 @@ internal partial class MainWindow : Window
             // relaunching.
             if (!AutomaticUpdatePolicy.IsInstalledAsExpected(latest, automaticTarget))
             {
-                var decision = AutomaticUpdatePolicy.Decide(manifest!, latest, automaticTarget);
+                var decision = AutomaticUpdatePolicy.Decide(manifest, latest, automaticTarget);
                 if (!decision.Proceed) throw SetupFailure.Automatic(decision.Code);
                 view.ShowWorking("Clevi를 업데이트하는 중", "로그인 정보와 설정은 그대로 유지됩니다. 끝나면 Clevi를 다시 엽니다.", "업데이트 중", false);
                 await DeployAutomaticAsync(token);
@@ -311,8 +310,7 @@ internal partial class MainWindow : Window
             {
                 view.ShowWorking("필요한 구성 요소를 설치하는 중", "Microsoft Edge WebView2 런타임을 Microsoft에서 받아 설치합니다. 인터넷 연결이 필요하며 몇 분 걸릴 수 있습니다.", "WebView2 런타임 설치 중", true);
                 workspace = SetupWorkspace.Create();
-                var folder = workspace;
-                var bootstrap = await Task.Run(() => folder.Hold(PayloadExtractor.Extract(source, manifest.WebView2Bootstrapper, folder.DirectoryPath, token)), token);
+                var bootstrap = await Task.Run(() => workspace.Hold(PayloadExtractor.Extract(source, manifest.WebView2Bootstrapper, workspace.DirectoryPath, token)), token);
                 await WebView2Runtime.InstallAsync(bootstrap.Path, log, token);
             }
             if (kind == SetupAction.Install)
